@@ -80,17 +80,17 @@ public partial class MainWindow : Window
     {
         // A newer request replaces any open one, so at most one accept window exists.
         _accept?.Close();
-        _accept = new AcceptWindow(r.ViewerName, r.ViewerCompany, r.ViewerIp);
-        _accept.Decided += async allowed =>
+        // The local variable pins this window, so a late answer never closes or clears a newer
+        // request's window.
+        var window = _accept = new AcceptWindow(r.ViewerName, r.ViewerCompany, r.ViewerIp);
+        window.Decided += async allowed =>
         {
             await App.Client.RespondAsync(r.SessionId, allowed);
-            // _accept may already point to a newer window by the time the await resumes, and that
-            // window gets closed here.
-            _accept?.Close();
-            _accept = null;
+            window.Close();
+            if (ReferenceEquals(_accept, window)) _accept = null;
         };
-        _accept.Show();
-        _accept.Activate();
+        window.Show();
+        window.Activate();
     }
 
     private void ShowBanner(string name)

@@ -1,0 +1,3 @@
+namespace DormeVia.Host.Services;
+
+public enum HostState { Offline, Connecting, Online }

@@ -32,7 +32,6 @@ namespace DormeVia.Protocol
                 {
                     Directory.CreateDirectory(_folder);
                     var name = Path.GetFileName(msg.Name);
-                    if (string.IsNullOrWhiteSpace(name)) name = "file";
                     var stem = Path.GetFileNameWithoutExtension(name);
                     var ext = Path.GetExtension(name);
                     _path = Path.Combine(_folder, name);

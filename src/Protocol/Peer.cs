@@ -11,6 +11,7 @@ namespace DormeVia.Protocol
     {
         private readonly WebSocket _ws;
         private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        private readonly byte[] _receiveBuffer = new byte[64 * 1024];   // one reader at a time
 
         public Peer(WebSocket ws) { _ws = ws; }
 
@@ -24,18 +25,17 @@ namespace DormeVia.Protocol
         /// <summary>A whole message, its fragments joined; null once the other side closes.</summary>
         public async Task<byte[]?> ReceiveAsync(CancellationToken ct)
         {
-            var buf = new byte[64 * 1024];
             using var ms = new MemoryStream();
             while (true)
             {
-                var r = await _ws.ReceiveAsync(buf, ct);
+                var r = await _ws.ReceiveAsync(_receiveBuffer, ct);
                 if (r.MessageType == WebSocketMessageType.Close)
                 {
                     if (_ws.State == WebSocketState.CloseReceived)
                         try { await _ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", ct); } catch (WebSocketException) { }
                     return null;
                 }
-                ms.Write(buf, 0, r.Count);
+                ms.Write(_receiveBuffer, 0, r.Count);
                 if (r.EndOfMessage) return ms.ToArray();
             }
         }

@@ -43,7 +43,7 @@ public sealed class PipeCapture : IScreenCapture
             engine._writer.Flush();
             if (engine._reader.ReadBoolean()) return engine;
         }
-        catch (Exception ex) when (ex is IOException or TimeoutException) { }
+        catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException) { }
         client.Dispose();
         return null;
     }

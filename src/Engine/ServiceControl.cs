@@ -106,8 +106,9 @@ public static class ServiceControl
         var bin = "\"" + Exe + "\" --service" + (temp ? " --temp" : "");
         var start = temp ? "demand" : "auto";
         var exists = Sc("query " + ServiceName) == 0;
+        // An installed service is made permanent by a permanent install, never temporary by a temporary one.
         var made = exists
-            ? Sc($"config {ServiceName} binPath= \"{bin.Replace("\"", "\\\"")}\" start= {start}")
+            ? temp ? 0 : Sc($"config {ServiceName} binPath= \"{bin.Replace("\"", "\\\"")}\" start= {start}")
             : Sc($"create {ServiceName} binPath= \"{bin.Replace("\"", "\\\"")}\" start= {start} obj= LocalSystem DisplayName= \"DormeVia administrator service\"");
         if (made != 0) return 1;
         try

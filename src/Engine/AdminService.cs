@@ -72,9 +72,9 @@ public sealed class AdminService : ServiceBase
         var process = LaunchInConsoleSession($"\"{exe}\" --engine {pipe} {key}");
         if (process == null) return null;
         lock (_lock) _engine = process;
-        process.EnableRaisingEvents = true;
+        // Subscribed before raising is enabled, so an engine that has already ended is still heard.
         process.Exited += delegate { EngineEnded(process); };
-        if (process.HasExited) EngineEnded(process);
+        process.EnableRaisingEvents = true;
         return pipe + " " + key;
     }
 

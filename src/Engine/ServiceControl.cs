@@ -103,13 +103,14 @@ public static class ServiceControl
     /// <summary>--install-service [--temp]: a temporary service starts on demand and removes itself after its engine.</summary>
     public static int Install(bool temp)
     {
-        var bin = "\"" + Exe + "\" --service" + (temp ? " --temp" : "");
+        // sc.exe takes the quoted program path inside a quoted binPath value.
+        var bin = ("\"" + Exe + "\" --service" + (temp ? " --temp" : "")).Replace("\"", "\\\"");
         var start = temp ? "demand" : "auto";
         var exists = Sc("query " + ServiceName) == 0;
         // An installed service is made permanent by a permanent install, never temporary by a temporary one.
         var made = exists
-            ? temp ? 0 : Sc($"config {ServiceName} binPath= \"{bin.Replace("\"", "\\\"")}\" start= {start}")
-            : Sc($"create {ServiceName} binPath= \"{bin.Replace("\"", "\\\"")}\" start= {start} obj= LocalSystem DisplayName= \"DormeVia administrator service\"");
+            ? temp ? 0 : Sc($"config {ServiceName} binPath= \"{bin}\" start= {start}")
+            : Sc($"create {ServiceName} binPath= \"{bin}\" start= {start} obj= LocalSystem DisplayName= \"DormeVia administrator service\"");
         if (made != 0) return 1;
         try
         {

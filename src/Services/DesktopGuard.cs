@@ -53,7 +53,7 @@ public static class DesktopGuard
     [DllImport("user32.dll")]
     private static extern bool CloseDesktop(IntPtr desktop);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool GetUserObjectInformation(IntPtr obj, int index, byte[] info, uint length, out uint needed);
 
     /// <summary>

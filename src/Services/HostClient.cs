@@ -155,6 +155,7 @@ namespace DormeVia.Host.Services
             var delay = 2;
             while (!appCt.IsCancellationRequested)
             {
+                _connCts?.Dispose();
                 _connCts = CancellationTokenSource.CreateLinkedTokenSource(appCt);
                 try
                 {
@@ -632,6 +633,12 @@ namespace DormeVia.Host.Services
             catch (Exception ex)
             {
                 LastError = "Capture stopped: " + ex.Message;
+                // A session that can no longer show its screen is ended, and both sides are told.
+                if (!ct.IsCancellationRequested)
+                {
+                    try { await peer.SendAsync(Wire.Pack(MsgType.SessionEnd, new SessionEndMsg(LastError)), default); } catch { }
+                    StopSession(LastError, true);
+                }
             }
             finally
             {

@@ -30,7 +30,7 @@ public partial class SessionBanner : Window
         if (_savedPath == null) return;
         // The quotes keep paths with spaces intact for Explorer's /select switch. Launch failures
         // are ignored.
-        try { System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{_savedPath}\""); }
+        try { System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{_savedPath}\"")?.Dispose(); }
         catch { }
     }
 

@@ -68,8 +68,7 @@ public sealed class AdminService : ServiceBase
         EndEngine();
         var pipe = "DormeVia.Engine." + Guid.NewGuid().ToString("N");
         var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-        var exe = Process.GetCurrentProcess().MainModule!.FileName!;
-        var process = LaunchInConsoleSession($"\"{exe}\" --engine {pipe} {key}");
+        var process = LaunchInConsoleSession($"\"{ServiceControl.Exe}\" --engine {pipe} {key}");
         if (process == null) return null;
         lock (_lock) _engine = process;
         // Subscribed before raising is enabled, so an engine that has already ended is still heard.

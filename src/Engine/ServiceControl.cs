@@ -21,7 +21,7 @@ public static class ServiceControl
     private const string PolicyKey = @"SOFTWARE\DormeVia";
     private const string PolicyValue = "UnattendedElevation";
 
-    private static string Exe => Process.GetCurrentProcess().MainModule!.FileName!;
+    internal static string Exe => Process.GetCurrentProcess().MainModule!.FileName!;
 
     /// <summary>The service is installed and running.</summary>
     public static bool IsRunning

@@ -65,7 +65,7 @@ public static class ServiceControl
     }
 
     /// <summary>Asks the service to start the engine; its pipe name and key, or null.</summary>
-    public static (string, string)? StartEngine()
+    public static (string Pipe, string Key)? StartEngine()
     {
         var answer = Ask("start")?.Split(' ');
         return answer is { Length: 2 } ? (answer[0], answer[1]) : null;

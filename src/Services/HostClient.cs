@@ -108,23 +108,23 @@ namespace DormeVia.Host.Services
                         throw new IOException("The server closed the connection.");
                     if ((MsgType)reply[0] != MsgType.Registered)
                         throw new IOException("Unexpected reply from server.");
-                    var reglog = Wire.Unpack<RegisteredMsg>(reply);
-                    if (!reglog.Ok)
+                    var registered = Wire.Unpack<RegisteredMsg>(reply);
+                    if (!registered.Ok)
                     {
-                        if (reglog.Error == "ID already taken")
+                        if (registered.Error == "ID already taken")
                         {
                             // Clearing the ID before throwing means the next attempt registers
                             // without one, so the server can hand out a fresh ID.
                             _cfg.Id = "";
                             _cfg.Save();
                         }
-                        throw new IOException(reglog.Error ?? "Registration refused.");
+                        throw new IOException(registered.Error ?? "Registration refused.");
                     }
                     // The server's ID is the one that counts. It is saved only when it differs, so
                     // the config is written once per change.
-                    if (_cfg.Id != reglog.Id)
+                    if (_cfg.Id != registered.Id)
                     {
-                        _cfg.Id = reglog.Id;
+                        _cfg.Id = registered.Id;
                         _cfg.Save();
                     }
 
@@ -315,11 +315,11 @@ namespace DormeVia.Host.Services
         /// <summary>Starts our own engine (caller is already elevated). True once it has connected.</summary>
         private bool TryStartEngine()
         {
-            var tuple = ServiceControl.StartEngine();
-            if (tuple == null) return false;
+            var started = ServiceControl.StartEngine();
+            if (started == null) return false;
             // The engine is pointed at the monitor currently shown and gets up to 20000 ms to
             // connect.
-            var engine = PipeCapture.TryConnect(tuple.Value.Item1, tuple.Value.Item2, _activeMon, 20000);
+            var engine = PipeCapture.TryConnect(started.Value.Pipe, started.Value.Key, _activeMon, 20000);
             if (engine == null) return false;
             _engine = engine;
             _engineWanted = true;
@@ -405,15 +405,15 @@ namespace DormeVia.Host.Services
                     if (Interlocked.Decrement(ref _inFlight) < 0) Interlocked.Exchange(ref _inFlight, 0);
                     break;
                 case MsgType.Input:
-                    InputMsg inMsg2;
-                    if (!_sessionActive || !Wire.TryUnpack(msg, out inMsg2) || inMsg2 == null) break;
+                    InputMsg input;
+                    if (!_sessionActive || !Wire.TryUnpack(msg, out input) || input == null) break;
                     var eng = _engine;
                     // While the elevated engine is live it injects the input. Otherwise input is
                     // applied locally, and only for a monitor index that exists now.
-                    if (eng != null && !eng.Lost) { eng.SendInput(inMsg2); break; }
+                    if (eng != null && !eng.Lost) { eng.SendInput(input); break; }
                     var mons = MonitorList.Get();
-                    if (inMsg2.Mon >= 0 && inMsg2.Mon < mons.Count)
-                        _input.Apply(inMsg2, mons[inMsg2.Mon].Bounds);
+                    if (input.Mon >= 0 && input.Mon < mons.Count)
+                        _input.Apply(input, mons[input.Mon].Bounds);
                     break;
             }
         }
@@ -527,19 +527,19 @@ namespace DormeVia.Host.Services
 
                     // --- the engine's feed must match what is asked for ---
                     {
-                        var er = capture as PipeCapture;
+                        var engine = capture as PipeCapture;
                         // The engine keeps its pipe and only switches monitor. Updating captureKey
                         // here stops the rebuild check below from disposing it.
-                        if (er != null && !er.Lost && _engineWanted && key != captureKey)
+                        if (engine != null && !engine.Lost && _engineWanted && key != captureKey)
                         {
-                            er.Monitor = active;
+                            engine.Monitor = active;
                             captureKey = key;
                             _forceFull = true;
                         }
                     }
 
                     // A lost engine pipe falls back to our own capture; the peer is told elevation failed.
-                    { var er = capture as PipeCapture; if (er != null && er.Lost) { _engineWanted = false; _engine = null; await peer.SendAsync(Wire.Pack(MsgType.ElevateReply, new ElevateReplyMsg("Failed", null)), ct); } }
+                    { var engine = capture as PipeCapture; if (engine != null && engine.Lost) { _engineWanted = false; _engine = null; await peer.SendAsync(Wire.Pack(MsgType.ElevateReply, new ElevateReplyMsg("Failed", null)), ct); } }
 
                     // --- (re)create the capture method if needed ---
                     if (capture != null && (((capture as PipeCapture) != null) != _engineWanted || capture.Lost

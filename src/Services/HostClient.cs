@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Threading;
@@ -55,7 +56,7 @@ namespace DormeVia.Host.Services
         private int _nextFileId;
 
         private readonly FileReceiver _incoming =
-            new FileReceiver(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "BluAssist"));
+            new FileReceiver(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "BluAssist"));
 
         /// <summary>Status text while a file moves; the second value is the path of a received file once it completes.</summary>
         public event Action<string, string> TransferStatus;
@@ -507,7 +508,7 @@ namespace DormeVia.Host.Services
                     }
 
                     // --- monitor layout: recompute on every iteration and tell the peer when it changes ---
-                    var sig = string.Join("|", System.Linq.Enumerable.Select(mons, delegate(MonitorDef m) { return $"{m.Bounds.X},{m.Bounds.Y},{m.Bounds.Width},{m.Bounds.Height}"; }));
+                    var sig = string.Join("|", mons.Select(delegate(MonitorDef m) { return $"{m.Bounds.X},{m.Bounds.Y},{m.Bounds.Width},{m.Bounds.Height}"; }));
                     // _activeMon may point past a monitor that has been unplugged, so it is
                     // clamped to the last index.
                     var active = Math.Max(0, Math.Min(_activeMon, mons.Count - 1));
@@ -516,7 +517,7 @@ namespace DormeVia.Host.Services
                     if (sig != sentSignature)
                     {
                         sentSignature = sig;
-                        var list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(mons, delegate(MonitorDef m) { return new MonitorInfo(m.Index, m.Name, m.Bounds.X, m.Bounds.Y, m.Bounds.Width, m.Bounds.Height, m.Primary); }));
+                        var list = mons.Select(delegate(MonitorDef m) { return new MonitorInfo(m.Index, m.Name, m.Bounds.X, m.Bounds.Y, m.Bounds.Width, m.Bounds.Height, m.Primary); }).ToList();
                         await peer.SendAsync(Wire.Pack(MsgType.Monitors, new MonitorsMsg(list, active)), ct);
                         _forceFull = true;
                     }
@@ -542,7 +543,7 @@ namespace DormeVia.Host.Services
                     { var engine = capture as PipeCapture; if (engine != null && engine.Lost) { _engineWanted = false; _engine = null; await peer.SendAsync(Wire.Pack(MsgType.ElevateReply, new ElevateReplyMsg("Failed", null)), ct); } }
 
                     // --- (re)create the capture method if needed ---
-                    if (capture != null && (((capture as PipeCapture) != null) != _engineWanted || capture.Lost
+                    if (capture != null && ((capture is PipeCapture) != _engineWanted || capture.Lost
                         || key != captureKey
                         || capture.Backend == "GDI" && DateTime.UtcNow >= _dxgiRetryAt))
                     {
@@ -595,7 +596,7 @@ namespace DormeVia.Host.Services
                         _forceFull = true;                              // try again in a moment
 
                     // A secure desktop (such as a UAC prompt) cannot be captured by our own grab; the peer is told instead.
-                    bool secure = !((object)capture is DormeVia.Host.Engine.PipeCapture) && (capture.Failing || DesktopGuard.PromptProcessActive()) && DesktopGuard.IsSecure();
+                    bool secure = !(capture is PipeCapture) && (capture.Failing || DesktopGuard.PromptProcessActive()) && DesktopGuard.IsSecure();
                     if (secure != _secureShown)
                     {
                         _secureShown = secure;

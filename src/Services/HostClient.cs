@@ -251,13 +251,13 @@ namespace DormeVia.Host.Services
                         // == total always gets through, so 100% is shown.
                         if ((DateTime.UtcNow - last).TotalMilliseconds < 250 && sent < total) return;
                         last = DateTime.UtcNow;
-                        if (TransferStatus != null) TransferStatus("Sending " + name + "  " + Percent(sent, total), null);
+                        TransferStatus?.Invoke("Sending " + name + "  " + Percent(sent, total), null);
                     }, _sessionCts?.Token ?? CancellationToken.None);
-                if (TransferStatus != null) TransferStatus("Sent " + name, null);
+                TransferStatus?.Invoke("Sent " + name, null);
             }
             catch (Exception ex)
             {
-                if (TransferStatus != null) TransferStatus("Could not send the file: " + ex.Message, null);
+                TransferStatus?.Invoke("Could not send the file: " + ex.Message, null);
             }
             finally { _sending = false; }
         }
@@ -376,7 +376,7 @@ namespace DormeVia.Host.Services
                     ClipboardMsg clip;
                     // Clipboard text over 1,000,000 characters is dropped quietly.
                     if (!_sessionActive || !Wire.TryUnpack(msg, out clip) || clip == null || clip.Text.Length > 1000000) break;
-                    if (ClipboardReceived != null) ClipboardReceived(clip.Text);
+                    ClipboardReceived?.Invoke(clip.Text);
                     break;
                 case MsgType.FileStart:
                     FileStartMsg fs;
@@ -429,7 +429,7 @@ namespace DormeVia.Host.Services
             _secureShown = false;
             _peerLabel = peerName;
             // A ticket is good for one session only.
-            _ticket = null;                        // a ticket is good for one session
+            _ticket = null;
             // Credit from a previous session's frames would otherwise block the first frames of
             // this one.
             Interlocked.Exchange(ref _inFlight, 0);
@@ -478,9 +478,9 @@ namespace DormeVia.Host.Services
 
             // After a ticket session, re-registering brings back the PIN and consent prompt.
             if (wasActive && _relaxed)
-            {                                                          // a ticket session ended
+            {
                 _relaxed = false;
-                Reconnect();                                          // back to asking for consent
+                Reconnect();
             }
             if (wasActive || always)
             {

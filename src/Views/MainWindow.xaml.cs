@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         // _clip is null outside a session, so remote clipboard text that arrives then is dropped.
         client.ClipboardReceived += text => Dispatcher.InvokeAsync(() => _clip?.SetFromRemote(text));
         client.TransferStatus += (text, path) => Dispatcher.InvokeAsync(() => _banner?.SetTransfer(text, path));
-        VersionText.Text = "Version 0.6.3";
+        VersionText.Text = "Version " + HostClient.AppVersion;
         Closing += OnClosing;
         Refresh();
     }
@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         // A stale error stays hidden once the client is back online.
         ErrorText.Visibility = string.IsNullOrEmpty(client.LastError) || client.State == HostState.Online
             ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        VersionText.Text = "Version 0.6.3"
+        VersionText.Text = "Version " + HostClient.AppVersion
             + (Elevation.IsElevated ? "  ·  administrator" : "")
             + (client.SessionActive && client.CaptureBackend != "" ? $"  ·  capture: {client.CaptureBackend}" : "");
         // Assumes an ID of at least 6 characters, shown as 3-3-rest, for example "123456789"

@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using DormeVia.Host.Engine;
 using Microsoft.Win32;
 
 namespace DormeVia.Host.Services;
@@ -10,7 +10,7 @@ public static class Installer
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string ValueName = "DormeVia";
 
-    private static string Command => "\"" + Process.GetCurrentProcess().MainModule!.FileName + "\" --tray";
+    private static string Command => "\"" + ServiceControl.Exe + "\" --tray";
 
     public static bool AutoStartEnabled
     {
